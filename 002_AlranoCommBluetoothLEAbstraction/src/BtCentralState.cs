@@ -1,0 +1,14 @@
+namespace Alrano.Comm.BluetoothLE.Abstractions
+{
+    /// <summary>
+    /// Adapter state from CheckBluetoothState; Unknown is the default value 0.
+    /// </summary>
+    public enum BtCentralState
+    {
+        Unknown,
+        Unsupported,
+        Unauthorized,
+        Off,
+        On
+    }
+}
