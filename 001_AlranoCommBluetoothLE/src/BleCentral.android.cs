@@ -26,7 +26,7 @@ namespace Alrano.Comm.BluetoothLE
       }
     }
 
-    internal static BtCharacteristic ToBtCharacteristic(BluetoothGattCharacteristic characteristic)
+    internal static BtCharacteristic ToBtCharacteristic(this BluetoothGattCharacteristic characteristic)
     {
       // Never returns null; a null characteristic yields an object whose Uuid and Bytes are both
       // null.
@@ -40,7 +40,7 @@ namespace Alrano.Comm.BluetoothLE
       };
     }
 
-    internal static BtPeripheral ToBtPeripheral(BluetoothDevice peripheral)
+    internal static BtPeripheral ToBtPeripheral(this BluetoothDevice peripheral)
     {
       if (peripheral == null)
       {

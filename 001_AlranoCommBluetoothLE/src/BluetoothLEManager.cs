@@ -92,8 +92,9 @@ namespace Alrano.Comm.BluetoothLE
                 await BondWithPeripheralAsync(btGatt.Device);
             }
 
-            // Store characteristics and set notifications
-            btCharacteristics = btGatt?.Services?.SelectMany(service => service?.Characteristics)?.ToArray();
+            // Store characteristics and set notifications, limited to the given UUIDs
+            btCharacteristics = btGatt?.Services?.Where(service => IsListed(serviceUuids, service.Uuid.ToString()))
+                .SelectMany(service => service?.Characteristics).Where(i => IsListed(characteristicUuids, i.Uuid.ToString())).ToArray();
             // Only characteristics with the Notify flag get notifications turned on.
             IEnumerable<BluetoothGattCharacteristic> notificationCharacteristics = btCharacteristics
                 ?.Where(i => i.Properties.HasFlag(GattProperty.Notify));
@@ -107,7 +108,15 @@ namespace Alrano.Comm.BluetoothLE
             btGattCallback.CharacteristicUpdated += CharacteristicUpdatedHandler;
             btGattCallback.PeripheralDisconnected += PeripheralDisconnectedHandler;
 
-            return BtConvert.ToBtPeripheral(btGatt);
+            // The returned peripheral lists the same services and characteristics
+            BtPeripheral connectedPeripheral = BtConvert.ToBtPeripheral(btGatt);
+            connectedPeripheral.Services = connectedPeripheral.Services.Where(service => IsListed(serviceUuids, service.Uuid)).ToArray();
+            foreach (BtService service in connectedPeripheral.Services)
+            {
+                service.Characteristics = service.Characteristics.Where(i => IsListed(characteristicUuids, i.Uuid)).ToArray();
+            }
+
+            return connectedPeripheral;
         }
 
         public void DisconnectFromPeripheral()
@@ -337,6 +346,15 @@ namespace Alrano.Comm.BluetoothLE
             }
 
             return tcs.Task.Result;
+        }
+
+        /// <summary>
+        /// UUID strings are compared ignoring case, as ReadCharacteristicValueAsync compares them.
+        /// An empty array lists every UUID, as StartScan's empty array filters nothing.
+        /// </summary>
+        static bool IsListed(string[] uuids, string uuid)
+        {
+            return uuids.Length == 0 || uuids.Contains(uuid, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -8,7 +8,8 @@ namespace Alrano.Comm.BluetoothLE.Abstractions
         Unknown,
         Unsupported,
         Unauthorized,
-        Off,
-        On
+        PoweredOff,
+        PoweredOn,
+        Unavailable
     }
 }
