@@ -112,7 +112,7 @@ namespace Android.Bluetooth
 
         public string Address { get; }
 
-        public Bond BondState { get; set; } = Bond.None;
+        public Bond BondState { get; internal set; } = Bond.None;
 
         /// <summary>
         /// The connected clients.
