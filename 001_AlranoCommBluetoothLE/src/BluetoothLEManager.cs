@@ -23,8 +23,8 @@ namespace Alrano.Comm.BluetoothLE
     }
 
     /// <summary>
-    /// Holds one connection at a time: each ConnectToPeripheralAsync call replaces btPeripheral,
-    /// btGatt and btCharacteristics.
+    /// Holds one connection at a time: each ConnectToPeripheralAsync call closes the previous
+    /// btGatt and replaces btPeripheral, btGatt and btCharacteristics.
     /// </summary>
     public class BluetoothLEManager : IBluetoothLE
     {
@@ -76,6 +76,7 @@ namespace Alrano.Comm.BluetoothLE
 
             // Get peripheral from Id and connect with gatt
             btPeripheral = btManager?.Adapter?.GetRemoteDevice(peripheral.Id);
+            btGatt?.Close();
             btGatt = await ConnectToGattAsync(btPeripheral);
 
             // Find peripheral services.
@@ -104,7 +105,10 @@ namespace Alrano.Comm.BluetoothLE
                 await SetupNotificationAsync(characteristic);
             }
 
-            // Setup event handlers to relay updates
+            // Setup event handlers to relay updates, removing those of a connection that was
+            // replaced before its disconnect event arrived
+            btGattCallback.CharacteristicUpdated -= CharacteristicUpdatedHandler;
+            btGattCallback.PeripheralDisconnected -= PeripheralDisconnectedHandler;
             btGattCallback.CharacteristicUpdated += CharacteristicUpdatedHandler;
             btGattCallback.PeripheralDisconnected += PeripheralDisconnectedHandler;
 
@@ -237,8 +241,8 @@ namespace Alrano.Comm.BluetoothLE
         }
 
         /// <summary>
-        /// Completes only when a bond broadcast arrives and btGatt's device reports Bonded.
-        /// Intermediate states such as Bonding are ignored.
+        /// Completes when a bond broadcast arrives and btGatt's device is no longer Bonding: Bonded,
+        /// or None when pairing was refused, and the connection then goes on unbonded.
         /// </summary>
         async Task BondWithPeripheralAsync(BluetoothDevice peripheral)
         {
@@ -247,7 +251,7 @@ namespace Alrano.Comm.BluetoothLE
 
             void BondStateChangedHandler(object s, EventArgs e)
             {
-                if (btGatt?.Device?.BondState == Bond.Bonded)
+                if (btGatt?.Device?.BondState != Bond.Bonding)
                 {
                     tcs.TrySetResult(null);
                 }

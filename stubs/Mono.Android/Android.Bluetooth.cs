@@ -12,6 +12,7 @@ namespace Android.Bluetooth
     public enum Bond
     {
         None = 10,
+        Bonding = 11,
         Bonded = 12
     }
 
@@ -119,6 +120,11 @@ namespace Android.Bluetooth
         /// </summary>
         internal List<BluetoothGatt> Gatts { get; } = new List<BluetoothGatt>();
 
+        /// <summary>
+        /// Simulated side: the peripheral refuses pairing, so CreateBond ends in Bond.None.
+        /// </summary>
+        public bool RefusesBonding { get; set; }
+
         internal int Rssi { get; }
 
         /// <summary>
@@ -139,7 +145,7 @@ namespace Android.Bluetooth
 
         public bool CreateBond()
         {
-            BondState = Bond.Bonded;
+            BondState = RefusesBonding ? Bond.None : Bond.Bonded;
             Application.Context.SendBroadcast(new Intent(ActionBondStateChanged));
             return true;
         }
@@ -179,6 +185,14 @@ namespace Android.Bluetooth
         /// Empty until DiscoverServices, then the client's own copies of the peripheral's services.
         /// </summary>
         public IList<BluetoothGattService> Services => services;
+
+        /// <summary>
+        /// Releases the client; unlike Disconnect, nothing reaches its callback.
+        /// </summary>
+        public void Close()
+        {
+            Device.Gatts.Remove(this);
+        }
 
         public void Disconnect()
         {

@@ -95,6 +95,32 @@ namespace Alrano.Comm.BluetoothLE.Tests
         }
 
         [Fact]
+        public async Task ConnectToPeripheralAsync_GoesOnUnbondedWhenPairingIsRefused()
+        {
+            BluetoothDevice robot = PutInRange();
+            robot.RefusesBonding = true;
+            Task<BtPeripheral> connecting = ConnectAsync(robot, new string[0], new string[0]);
+            // The stand-in answers at once, so a connect still waiting for a bond has not completed.
+            Assert.True(connecting.IsCompleted);
+            Assert.Equal(robot.Address, (await connecting).Id);
+            Assert.Equal(Bond.None, robot.BondState);
+        }
+
+        [Fact]
+        public async Task ConnectToPeripheralAsync_ClosesThePreviousConnection()
+        {
+            BluetoothDevice first = PutInRange();
+            await ConnectAsync(first, new string[0], new string[0]);
+            await ConnectAsync(PutInRange(), new string[0], new string[0]);
+            BtCharacteristic updated = null;
+            EventHandler<BtCharacteristicEventArgs> handler = (s, e) => updated = e.Characteristic;
+            ble.BtCharacteristicUpdated += handler;
+            first.Notify(notifying, new byte[] { 9 });
+            ble.BtCharacteristicUpdated -= handler;
+            Assert.Null(updated);
+        }
+
+        [Fact]
         public async Task ConnectToPeripheralAsync_KeepsOnlyTheGivenUuids()
         {
             BtPeripheral peripheral = await ConnectAsync(PutInRange(), new[] { ServiceUuid.ToUpperInvariant() }, new[] { NotifyUuid });
