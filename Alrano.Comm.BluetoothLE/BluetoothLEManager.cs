@@ -395,7 +395,7 @@ namespace Alrano.Comm.BluetoothLE
                 btGatt.SetCharacteristicNotification(characteristic, true);
                 // 0x2902 is the standard Client Characteristic Configuration descriptor. If the
                 // characteristic lacks it, descriptor is null and SetValue throws.
-                BluetoothGattDescriptor descriptor = characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+                BluetoothGattDescriptor descriptor = characteristic.GetDescriptor(UUID.FromString(BtStatics.CLIENT_CHARACTERISTIC_DESCRIPTOR_CONFIGURATION));
                 descriptor.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
 
                 btGatt.WriteDescriptor(descriptor);
